@@ -35,12 +35,15 @@ namespace PresenterDownloadDriver.Tests
             List<int> percents = new List<int>();
             int completed = 0;
             ManualResetEvent done = new ManualResetEvent(false);
+            ManualResetEvent failed = new ManualResetEvent(false);
             System.EventHandler<UpdaterEventArgs> handler = (sender, e) =>
             {
                 if (e.Event == UpdaterEvent.DownloadProcess)
                     lock (percents) percents.Add(e.Percent);
                 else if (e.Event == UpdaterEvent.DownloadCompleted && Interlocked.Increment(ref completed) == 1)
                     done.Set();
+                else if (e.Event == UpdaterEvent.DownloadFailed)
+                    failed.Set();
             };
             Updater.Updater.Instance.UpdateEvent += handler;
             try
@@ -51,6 +54,11 @@ namespace PresenterDownloadDriver.Tests
                 Assert.True(SpinWait.SpinUntil(() => { lock (percents) return percents.Contains(100); }, 5000));
                 Assert.Equal(1, completed);
                 Assert.Contains(0, percents);
+
+                listener.Close();
+                Updater.Updater.Instance.DownloadURLFile(url, saved);
+                Assert.True(failed.WaitOne(10000));
+                Assert.Equal(1, completed);
             }
             finally
             {

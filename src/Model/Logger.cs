@@ -15,7 +15,7 @@ namespace PresenterDownloadDriver.Model
     public class Logger : TextWriterTraceListener
     {
         private String LogPattern;
-        private static DateTime LogDate;
+        private DateTime LogDate;
 
         #region Constructors
 

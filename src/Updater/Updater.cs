@@ -21,6 +21,7 @@ namespace PresenterDownloadDriver.Updater
         GetVersionError,
         LastestEquiped,
         LastestDownloaded,
+        DownloadFailed,
     }
 
     /// <summary>
@@ -158,6 +159,12 @@ namespace PresenterDownloadDriver.Updater
             // download complete callback.
             this.dlClient.DownloadFileCompleted += (sender, args) =>
             {
+                if (args.Error != null || args.Cancelled)
+                {
+                    Trace.WriteLine($"APP download failed: {args.Error}");
+                    this.UpdateEvent?.Invoke(sender, new UpdaterEventArgs(UpdaterEvent.DownloadFailed));
+                    return;
+                }
                 Trace.WriteLine($"APP download success");
                 this.UpdateEvent?.Invoke(sender, new UpdaterEventArgs(UpdaterEvent.DownloadCompleted, 100));
 
@@ -166,14 +173,14 @@ namespace PresenterDownloadDriver.Updater
             // download process callback.
             this.dlClient.DownloadProgressChanged += (sender, args) =>
             {
-                double bt = 100 * args.BytesReceived / args.TotalBytesToReceive;
+                double bt = args.TotalBytesToReceive > 0 ? 100 * args.BytesReceived / args.TotalBytesToReceive : 0;
 
                 int percent = (int)bt;
                 if (percent != this.dlPercent)
                 {
                     if (percent >= 100) percent = 100;
                     this.dlPercent = percent;
-                    this.UpdateEvent?.Invoke(sender, new UpdaterEventArgs(UpdaterEvent.DownloadProcess, (int)bt));
+                    this.UpdateEvent?.Invoke(sender, new UpdaterEventArgs(UpdaterEvent.DownloadProcess, percent));
                 }
             };
         }
@@ -191,6 +198,7 @@ namespace PresenterDownloadDriver.Updater
             catch (Exception e)
             {
                 Trace.WriteLine(String.Format("Download main program error: {0}", e.ToString()));
+                this.UpdateEvent?.Invoke(this, new UpdaterEventArgs(UpdaterEvent.DownloadFailed));
             }
         }
 
@@ -198,7 +206,7 @@ namespace PresenterDownloadDriver.Updater
         {
             try
             {
-                FileStream file = new FileStream(fileName, FileMode.Open);
+                FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                 System.Security.Cryptography.MD5 md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
                 byte[] retVal = md5.ComputeHash(file);
                 file.Close();

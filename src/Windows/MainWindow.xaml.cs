@@ -248,6 +248,12 @@ namespace PresenterDownloadDriver.Windows
                 if ((e.Percent % 5 == 0) || (e.Percent >= 99))
                     PGBarDownload.Value = e.Percent;
             }
+            else if (e.Event == UpdaterEvent.DownloadFailed)
+            {
+                System.IO.File.Delete(SavedAppPathName);
+                DninfoNextProgram();
+                Updater.Updater.Instance.UpdateEvent -= UpdateEvent;
+            }
         }
 
         private void TimeoutHandler(object sender, EventArgs e)
