@@ -98,17 +98,17 @@ namespace PresenterDownloadDriver.Updater
                                where e.NodeType == System.Xml.XmlNodeType.Element
                                select new { ElementName = e.Name.ToString(), ElementValue = e.Value };
                 // first find product.
-                string str1 = product_typename + "_url";
-                string str2 = product_typename + "_md5";
+                string urlElementName = product_typename + "_url";
+                string md5ElementName = product_typename + "_md5";
 
                 foreach (var element in elements)
                 {
-                    if (String.Equals(element.ElementName, str1, StringComparison.OrdinalIgnoreCase))
+                    if (String.Equals(element.ElementName, urlElementName, StringComparison.OrdinalIgnoreCase))
                     {
                         downloadurl = element.ElementValue;
                         step++;
                     }
-                    else if (String.Equals(element.ElementName, str2, StringComparison.OrdinalIgnoreCase))
+                    else if (String.Equals(element.ElementName, md5ElementName, StringComparison.OrdinalIgnoreCase))
                     {
                         md5 = element.ElementValue;
                         step++;
@@ -117,16 +117,16 @@ namespace PresenterDownloadDriver.Updater
                 //can not found the product, find the default product.
                 if (step == 0)
                 {
-                    str1 = "G2_url";
-                    str2 = "G2_md5";
+                    urlElementName = "G2_url";
+                    md5ElementName = "G2_md5";
                     foreach (var element in elements)
                     {
-                        if (String.Equals(element.ElementName, str1, StringComparison.OrdinalIgnoreCase))
+                        if (String.Equals(element.ElementName, urlElementName, StringComparison.OrdinalIgnoreCase))
                         {
                             downloadurl = element.ElementValue;
                             step++;
                         }
-                        else if (String.Equals(element.ElementName, str2, StringComparison.OrdinalIgnoreCase))
+                        else if (String.Equals(element.ElementName, md5ElementName, StringComparison.OrdinalIgnoreCase))
                         {
                             md5 = element.ElementValue;
                             step++;
@@ -208,14 +208,14 @@ namespace PresenterDownloadDriver.Updater
             {
                 FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                 System.Security.Cryptography.MD5 md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
-                byte[] retVal = md5.ComputeHash(file);
+                byte[] hash = md5.ComputeHash(file);
                 file.Close();
-                StringBuilder sc = new StringBuilder();
-                for (int i = 0; i < retVal.Length; i++)
+                StringBuilder hex = new StringBuilder();
+                for (int i = 0; i < hash.Length; i++)
                 {
-                    sc.Append(retVal[i].ToString("x2"));
+                    hex.Append(hash[i].ToString("x2"));
                 }
-                return sc.ToString();
+                return hex.ToString();
             }
             catch (Exception ex)
             {
