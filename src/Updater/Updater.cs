@@ -165,7 +165,7 @@ namespace PresenterDownloadDriver.Updater
                     this.UpdateEvent?.Invoke(sender, new UpdaterEventArgs(UpdaterEvent.DownloadFailed));
                     return;
                 }
-                Trace.WriteLine($"APP download success");
+                Trace.WriteLine("APP download success");
                 this.UpdateEvent?.Invoke(sender, new UpdaterEventArgs(UpdaterEvent.DownloadCompleted, 100));
 
             };
@@ -173,9 +173,7 @@ namespace PresenterDownloadDriver.Updater
             // download process callback.
             this.dlClient.DownloadProgressChanged += (sender, args) =>
             {
-                double bt = args.TotalBytesToReceive > 0 ? 100 * args.BytesReceived / args.TotalBytesToReceive : 0;
-
-                int percent = (int)bt;
+                int percent = args.TotalBytesToReceive > 0 ? (int)(100 * args.BytesReceived / args.TotalBytesToReceive) : 0;
                 if (percent != this.dlPercent)
                 {
                     if (percent >= 100) percent = 100;
@@ -187,7 +185,7 @@ namespace PresenterDownloadDriver.Updater
 
         public void DownloadURLFile(string url, string pathname)
         {
-            Trace.WriteLine(String.Format("start to download the main program...."));
+            Trace.WriteLine("start to download the main program....");
 
             this.UpdateEvent?.Invoke(this, new UpdaterEventArgs(UpdaterEvent.DownloadProcess, 0));
 

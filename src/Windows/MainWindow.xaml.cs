@@ -54,7 +54,7 @@ namespace PresenterDownloadDriver.Windows
             if (StaticMethods.GarnozoPing() == false)
             {
                 MessageBox.Show(StaticMethods.GetResource("WarningUnConnInternet"));
-                Trace.WriteLine($"can not connect to Inernet.");
+                Trace.WriteLine("can not connect to Inernet.");
                 StaticMethods.ExitProgram();
                 return;
             }
@@ -78,7 +78,6 @@ namespace PresenterDownloadDriver.Windows
             var source = PresentationSource.FromVisual(this) as HwndSource;
             if (source != null)
             {
-                IntPtr handle = source.Handle;
                 source.AddHook(WndProc);
             }
         }
