@@ -159,7 +159,7 @@ namespace PresenterDownloadDriver.Windows
             downloadfilename = "presenterdriver.exe";
             try
             {
-                filepaths = System.IO.Directory.GetFiles(@"c:\\windows\\system32\\driverstore", "eFollowerMain.dll",System.IO.SearchOption.AllDirectories);
+                filepaths = System.IO.Directory.GetFiles(@"c:\windows\system32\driverstore", "eFollowerMain.dll",System.IO.SearchOption.AllDirectories);
             }
             catch (Exception)
             {
